@@ -12,7 +12,7 @@ namespace ScopedBlowguns;
 /// </summary>
 internal sealed class ScopeOverlay
 {
-    private readonly Dictionary<int, Texture2D> _textures = new();
+    private readonly Dictionary<ScopePreset, Texture2D> _textures = new();
 
     public ScopeOverlay(string pluginDirectory, ManualLogSource logger)
     {
@@ -22,7 +22,7 @@ internal sealed class ScopeOverlay
             var texture = new Texture2D(2, 2) { name = preset.DisplayName };
             if (File.Exists(path) && texture.LoadImage(File.ReadAllBytes(path)))
             {
-                _textures.Add(preset.Id, texture);
+                _textures.Add(preset, texture);
                 continue;
             }
 
@@ -30,8 +30,8 @@ internal sealed class ScopeOverlay
             logger.LogWarning($"Could not load scope texture {path}.");
         }
 
-        HasBlowgunScopes = _textures.Keys.Any(id => !ScopePreset.FromId(id).IsRescueClaw);
-        HasRescueClawScopes = _textures.Keys.Any(id => ScopePreset.FromId(id).IsRescueClaw);
+        HasBlowgunScopes = _textures.Keys.Any(preset => !preset.IsRescueClaw);
+        HasRescueClawScopes = _textures.Keys.Any(preset => preset.IsRescueClaw);
     }
 
     public int LoadedCount => _textures.Count;
@@ -44,9 +44,9 @@ internal sealed class ScopeOverlay
     /// </summary>
     public void Draw(int presetId, float alpha)
     {
-        var isRescueClaw = ScopePreset.FromId(presetId).IsRescueClaw;
-        if (!_textures.TryGetValue(presetId, out var texture))
-            texture = _textures.Where(pair => ScopePreset.FromId(pair.Key).IsRescueClaw == isRescueClaw)
+        var preset = ScopePreset.FromId(presetId);
+        if (!_textures.TryGetValue(preset, out var texture))
+            texture = _textures.Where(pair => pair.Key.IsRescueClaw == preset.IsRescueClaw)
                 .Select(pair => pair.Value).FirstOrDefault();
         if (texture == null || alpha <= 0f)
             return;
