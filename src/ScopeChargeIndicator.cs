@@ -76,8 +76,8 @@ internal sealed class ScopeChargeIndicator : System.IDisposable
         canvas = canvas.rootCanvas;
         // Screen-space overlay canvases convert points with a null camera. Any other mode needs
         // its worldCamera, or no conversion is possible.
-        Camera? cache = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
-        if (canvas.renderMode != RenderMode.ScreenSpaceOverlay && cache == null)
+        Camera? uiCamera = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
+        if (canvas.renderMode != RenderMode.ScreenSpaceOverlay && uiCamera == null)
         {
             Reset();
             return;
@@ -102,7 +102,7 @@ internal sealed class ScopeChargeIndicator : System.IDisposable
         _root.localScale = _originalScale;
 
         var source = _indicator.empty.rectTransform;
-        if (GetScreenDiameter(source, cache!) <= 0.001f)
+        if (GetScreenDiameter(source, uiCamera!) <= 0.001f)
         {
             Reset();
             return;
@@ -114,7 +114,7 @@ internal sealed class ScopeChargeIndicator : System.IDisposable
         _root.localScale = _originalScale * ChargeCircleSizeMultiplier;
         var halfSide = desiredDiameter * 0.15f;
         var desiredCenter = new Vector2(Screen.width * 0.5f - halfSide, Screen.height * 0.5f - halfSide);
-        if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(_root, desiredCenter, cache!, out var targetCenter))
+        if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(_root, desiredCenter, uiCamera!, out var targetCenter))
         {
             Reset();
             return;
