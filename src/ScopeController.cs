@@ -221,13 +221,13 @@ internal sealed class ScopeController
 
 		// Sorting makes index 0 always the widest view. For example, 15/40/25 gives 40, 25, 15,
 		// with middle 80 - 40 - 15 = 25.
-		var farthest = Mathf.Max(firstLevel, Mathf.Max(secondLevel, thirdLevel));
+		var widest = Mathf.Max(firstLevel, Mathf.Max(secondLevel, thirdLevel));
 		var strongest = Mathf.Min(firstLevel, Mathf.Min(secondLevel, thirdLevel));
-		var middle = firstLevel + secondLevel + thirdLevel - farthest - strongest;
+		var middle = firstLevel + secondLevel + thirdLevel - widest - strongest;
 
 		return _zoomIndex switch
 		{
-			0 => farthest,
+			0 => widest,
 			1 => middle,
 			_ => strongest,
 		};
