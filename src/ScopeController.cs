@@ -213,25 +213,25 @@ internal sealed class ScopeController
         }
     }
 
-	private float GetSelectedZoomFov()
-	{
-		var firstLevel = _settings.ZoomLevelOneFov.Value;
-		var secondLevel = _settings.ZoomLevelTwoFov.Value;
-		var thirdLevel = _settings.ZoomLevelThreeFov.Value;
+    private float GetSelectedZoomFov()
+    {
+        var firstLevel = _settings.ZoomLevelOneFov.Value;
+        var secondLevel = _settings.ZoomLevelTwoFov.Value;
+        var thirdLevel = _settings.ZoomLevelThreeFov.Value;
 
-		// Sorting makes index 0 always the widest view. For example, 15/40/25 gives 40, 25, 15,
-		// with middle 80 - 40 - 15 = 25.
-		var widest = Mathf.Max(firstLevel, Mathf.Max(secondLevel, thirdLevel));
-		var strongest = Mathf.Min(firstLevel, Mathf.Min(secondLevel, thirdLevel));
-		var middle = firstLevel + secondLevel + thirdLevel - widest - strongest;
+        // Sorting makes index 0 always the widest view. For example, 15/40/25 gives 40, 25, 15,
+        // with middle 80 - 40 - 15 = 25.
+        var widest = Mathf.Max(firstLevel, Mathf.Max(secondLevel, thirdLevel));
+        var strongest = Mathf.Min(firstLevel, Mathf.Min(secondLevel, thirdLevel));
+        var middle = firstLevel + secondLevel + thirdLevel - widest - strongest;
 
-		return _zoomIndex switch
-		{
-			0 => widest,
-			1 => middle,
-			_ => strongest,
-		};
-	}
+        return _zoomIndex switch
+        {
+            0 => widest,
+            1 => middle,
+            _ => strongest,
+        };
+    }
 
     private void UpdateZoomFov(float deltaTime)
     {
@@ -351,11 +351,11 @@ internal sealed class ScopeController
         if (!CanAim || AimBlend <= 0f)
             return normalFov;
 
-		if (!HasValidAimSource() || !IsGameplayInputAllowed())
-		{
-			Reset();
-			return normalFov;
-		}
+        if (!HasValidAimSource() || !IsGameplayInputAllowed())
+        {
+            Reset();
+            return normalFov;
+        }
 
         // The scope never widens the view beyond the game's own FOV.
         var zoomFov = Mathf.Min(_smoothedZoomFov, normalFov);
