@@ -70,8 +70,8 @@ public sealed class Plugin : BaseUnityPlugin
         _harmony = new Harmony(Id);
         _harmony.PatchAll(typeof(Plugin).Assembly);
         Logger.LogInfo("Harmony patches installed.");
-        // The total is 10: five blowgun overlays plus five rescue claw overlays.
-        Logger.LogInfo($"Loaded {_overlay.LoadedCount}/10 scope textures.");
+        // The total is five blowgun overlays plus five rescue claw overlays.
+        Logger.LogInfo($"Loaded {_overlay.LoadedCount}/{ScopePreset.All.Length} scope textures.");
     }
 
     private void Update()
