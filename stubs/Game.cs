@@ -220,13 +220,13 @@ public static class Scene
     }
 
     /// <summary>Puts a new item of that name in the local character's hand, or empties it for "none".</summary>
-    public static Item? Hold(string itemName)
+    public static void Hold(string itemName)
     {
         var data = Character.localCharacter!.data;
         Object.Destroy(data.currentItem?.gameObject);
         data.currentItem = null;
         if (itemName == "none")
-            return null;
+            return;
         var item = Make(itemName, _hand).AddComponent<Item>();
         item.UIData.itemName = itemName;
         item.itemState = ItemState.Held;
@@ -236,6 +236,6 @@ public static class Scene
             Make("Dart", item.transform).AddComponent<Action_RaycastDart>();
         if (itemName == "Rescue Claw")
             item.gameObject.AddComponent<RescueHook>();
-        return data.currentItem = item;
+        data.currentItem = item;
     }
 }
